@@ -418,7 +418,7 @@ namespace ModSettingsMenu.Runtime
             return row;
         }
 
-        private T AddControl<T>(GameObject row, GameObject source) where T : Component
+        private T AddControl<T>(GameObject row, GameObject source) where T : UnityEngine.Component
         {
             Transform valueBackground = NativeUi.FindValueBackground(row);
             if (valueBackground == null || source == null) return null;

@@ -241,7 +241,7 @@ internal static class ConfigValues
 
 public sealed class ModConfig
 {
-    public PluginInfo Info = null!;
+    public BepInEx.PluginInfo Info = null!;
     public ConfigFile ConfigFile = null!;
     public global::ModSettingsMenu.Api.ModSettingsRegistration? Registration;
 }
