@@ -111,7 +111,7 @@ public sealed class Host
                 default: throw new ArgumentException("unknown command: " + verb);
             }
         }
-        catch (Exception exception) when (exception is ArgumentException || exception is InvalidOperationException || exception is FormatException)
+        catch (Exception exception)
         {
             Console.WriteLine("error: " + exception.Message);
         }
