@@ -32,7 +32,6 @@ namespace TMPro
 
     public struct TMP_CharacterInfo
     {
-        public char character;
         public bool isVisible;
         public int lineNumber;
         public Vector3 bottomLeft;
@@ -118,7 +117,6 @@ namespace TMPro
 
         private TMP_CharacterInfo Place(char c, int line, int column, float advance) => new TMP_CharacterInfo
         {
-            character = c,
             isVisible = !char.IsWhiteSpace(c),
             lineNumber = line,
             bottomLeft = new Vector3(column * advance, -(line + 1) * fontSize, 0f),

@@ -61,7 +61,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogException(Exception exception) => Console.WriteLine("[Error : Unity] " + exception);
     }
 

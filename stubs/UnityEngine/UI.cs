@@ -50,10 +50,7 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
     }
 
-    public class ToggleGroup : MonoBehaviour
-    {
-        public bool allowSwitchOff;
-    }
+    public class ToggleGroup : MonoBehaviour { }
 
     public class Toggle : Selectable
     {
@@ -65,10 +62,10 @@ namespace UnityEngine.UI
         public bool isOn { get => m_IsOn; set => Set(value, true); }
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
 
-        /// <summary>A click flips the toggle; in a group that may not switch off, an "on" toggle stays on.</summary>
+        /// <summary>A click flips the toggle; in a group, an "on" toggle stays on.</summary>
         internal void Press()
         {
-            if (m_IsOn && group != null && !group.allowSwitchOff) return;
+            if (m_IsOn && group != null) return;
             isOn = !m_IsOn;
         }
 
