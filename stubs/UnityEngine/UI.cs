@@ -102,8 +102,6 @@ namespace UnityEngine.UI
             if (wholeNumbers) clamped = MathF.Round(clamped);
             if (m_Value == clamped) return;
             m_Value = clamped;
-            if (fillRect != null && fillRect.GetComponent<Image>() is Image fill)
-                fill.fillAmount = maxValue > minValue ? (m_Value - minValue) / (maxValue - minValue) : 0f;
             if (notify) onValueChanged.Invoke(m_Value);
         }
 
