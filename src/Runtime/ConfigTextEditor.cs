@@ -247,6 +247,7 @@ internal sealed class ConfigTextEditor
         // restore while ignoring field callbacks
         _restoring = true;
         binding.Field?.SetTextWithoutNotify(original);
+        NativeUi.SetText(binding.Display, original);
         Save(binding, original);
         binding.Field?.DeactivateInputField(false);
         SetEditing(binding, false);

@@ -192,7 +192,7 @@ namespace ModSettingsMenu.Update
             var result = new ModUpdateCheckResult
             {
                 Status = available
-                    ? ModUpdateCheckStatus.Available
+                    ? ModUpdateCheckStatus.UpdateAvailable
                     : ModUpdateCheckStatus.UpToDate,
                 LatestVersion = latestVersion,
             };
