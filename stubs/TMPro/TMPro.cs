@@ -103,9 +103,9 @@ namespace TMPro
                     column = 0;
                     continue;
                 }
-                var wordLength = char.IsWhiteSpace(c) ? 1 : chars.Skip(i).TakeWhile(ch => !char.IsWhiteSpace(ch)).Count();
                 var startsWord = i == 0 || char.IsWhiteSpace(chars[i - 1]);
-                if (enableWordWrapping && startsWord && !char.IsWhiteSpace(c) && column > 0 && (column + wordLength) * advance > width)
+                if (enableWordWrapping && startsWord && !char.IsWhiteSpace(c) && column > 0
+                    && (column + chars.Skip(i).TakeWhile(ch => !char.IsWhiteSpace(ch)).Count()) * advance > width)
                 {
                     line++;
                     column = 0;

@@ -96,7 +96,7 @@ public class JobTests
     public void SwitchTab_SelectsModScrollsToItAndIsKeptOnReopen()
     {
         var game = Game.WithManyMods().OpenPage();
-        var scroll = game.Get<ScrollRect>("Canvas/Settings/Window/Mod Settings Tab Scroll");
+        var scroll = game.Get<ScrollRect>(Window + "Mod Settings Tab Scroll");
         Assert.True(game.Get<Toggle>(Tabs + "Mod Settings Tab - Example.Sunkenland.ExampleMod").isOn);
         Assert.Equal(0f, scroll.horizontalNormalizedPosition);
 
@@ -246,7 +246,7 @@ public class JobTests
     public void SliderDrag_TakesRaycastsFallsBackOnOtherDisplaysAndDragsWithoutDelta()
     {
         var game = Game.WithExample();
-        const string native = "Canvas/Settings/Window/Content/General/Mouse Sensitivity/TitleAndSlider/Slider mouse sensitivity/Background";
+        const string native = Window + "Content/General/Mouse Sensitivity/TitleAndSlider/Slider mouse sensitivity/Background";
         Assert.False(game.Find(native).GetComponent<Image>().raycastTarget);
         game.OpenPage();
         Assert.True(game.Find(native).GetComponent<Image>().raycastTarget);
@@ -258,6 +258,6 @@ public class JobTests
 
         Assert.Equal("MaxItemCount = 5", game.SavedLine(Game.ExampleGuid, "MaxItemCount"));
         Assert.Equal("UIScale = 2", game.SavedLine(Game.ExampleGuid, "UIScale"));
-        Assert.Equal(0.5f, game.Get<Scrollbar>("Canvas/Settings/Window/Mod Settings Panel/Scroll View/Scrollbar Vertical").value);
+        Assert.Equal(0.5f, game.Get<Scrollbar>(Window + "Mod Settings Panel/Scroll View/Scrollbar Vertical").value);
     }
 }
