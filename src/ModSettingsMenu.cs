@@ -20,7 +20,7 @@ using UnityEngine.UI;
 
 namespace ModSettingsMenu
 {
-    [BepInPlugin("IxtaVex.Sunkenland.ModSettingsMenu", "ModSettingsMenu", "1.3.1")]
+    [BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
     [BepInDependency("IxtaVex.Sunkenland.LocalizationAPI", "1.2.0")]
     public sealed class ModSettingsMenu : BaseUnityPlugin
     {
@@ -42,7 +42,7 @@ namespace ModSettingsMenu
 
             try
             {
-                _harmony = new Harmony("IxtaVex.Sunkenland.ModSettingsMenu");
+                _harmony = new Harmony(PluginInfo.PLUGIN_GUID);
                 _harmony.PatchAll(Assembly.GetExecutingAssembly());
             }
             catch (Exception ex)

@@ -261,7 +261,7 @@ public static class ModConfigs
                      .OrderBy(info => info.Metadata.Name, StringComparer.OrdinalIgnoreCase)
                      .ToList())
         {
-            if (string.Equals(info.Metadata.GUID, "IxtaVex.Sunkenland.ModSettingsMenu", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(info.Metadata.GUID, PluginInfo.PLUGIN_GUID, StringComparison.OrdinalIgnoreCase))
                 continue;
 
             if (info.Instance is not BaseUnityPlugin plugin ||

@@ -23,10 +23,10 @@ public static class I18n
     private static ModLocalizer Load()
     {
         var folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!;
-        var api = LocalizationApi.For("IxtaVex.Sunkenland.ModSettingsMenu");
-        api.RegisterJson(Path.Combine(folder, FileName));
+        var localizer = LocalizationApi.For(PluginInfo.PLUGIN_GUID);
+        localizer.RegisterJson(Path.Combine(folder, FileName));
 
-        return api;
+        return localizer;
     }
 
 }
