@@ -258,10 +258,10 @@ namespace ModSettingsMenu.Runtime
 
             Image sliderFill = slider.fillRect == null ? null : slider.fillRect.GetComponent<Image>();
             double? step = Configuration.ModSettingsMetadata.GetSliderStep(mod, entry);
-            double roundedStep = Configuration.ConfigValues.GetSliderStep(min, max, entry.SettingType, step);
+            double sliderStep = Configuration.ConfigValues.GetSliderStep(min, max, entry.SettingType, step);
             // The stored value is snapped to the slider's step before display, using invariant
             // culture for the conversion.
-            float roundedValue = Configuration.ConfigValues.SnapSliderValue(Convert.ToSingle(entry.BoxedValue, System.Globalization.CultureInfo.InvariantCulture), min, max, entry.SettingType, roundedStep);
+            float roundedValue = Configuration.ConfigValues.SnapSliderValue(Convert.ToSingle(entry.BoxedValue, System.Globalization.CultureInfo.InvariantCulture), min, max, entry.SettingType, sliderStep);
 
             slider.minValue = min;
             slider.maxValue = max;
@@ -271,7 +271,7 @@ namespace ModSettingsMenu.Runtime
             TMP_Text valueText = NativeUi.FindValueText(row);
             slider.onValueChanged.AddListener(sliderValue =>
             {
-                float snapped = Configuration.ConfigValues.SnapSliderValue(sliderValue, min, max, entry.SettingType, roundedStep);
+                float snapped = Configuration.ConfigValues.SnapSliderValue(sliderValue, min, max, entry.SettingType, sliderStep);
                 // Only a real difference moves the slider back, and without notify, so snapping
                 // does not re-enter this listener; the 0.0001 tolerance ignores float noise.
                 if (Math.Abs(sliderValue - snapped) > 0.0001f) slider.SetValueWithoutNotify(snapped);

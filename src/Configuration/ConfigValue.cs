@@ -444,8 +444,8 @@ internal static class ModSettingsOrder
     private static object? ReadProperty(object? value, string propertyName)
     {
         if (value == null) return null;
-        var property = AccessTools.FirstProperty(value.GetType(), property =>
-            string.Equals(property.Name, propertyName, StringComparison.Ordinal));
+        var property = AccessTools.FirstProperty(value.GetType(), candidate =>
+            string.Equals(candidate.Name, propertyName, StringComparison.Ordinal));
         return property?.GetValue(value, null);
     }
 }

@@ -72,10 +72,10 @@ internal static class SliderDrag
     private static void Hit(Slider? slider) // 命中检测
     {
         if (slider == null) return; // 没有滑块就退出
-        var fill = slider.transform; // 滑块本体
-        for (var i = 0; i < fill.childCount; i++) // 搜索滑块的子节点
+        var sliderTransform = slider.transform; // 滑块本体
+        for (var i = 0; i < sliderTransform.childCount; i++) // 搜索滑块的子节点
         {
-            var image = fill.GetChild(i).GetComponent<Image>();
+            var image = sliderTransform.GetChild(i).GetComponent<Image>();
             if (image != null && !image.raycastTarget)
                 image.raycastTarget = true; // 开启滑块子控件的点击检测
         }

@@ -123,14 +123,14 @@ namespace ModSettingsMenu.Runtime
             }
 
             // Cloned beside the source and placed directly after it.
-            GameObject row = UnityEngine.Object.Instantiate(source.gameObject, source.transform.parent);
-            row.name = "Mod Settings Button";
-            row.transform.SetSiblingIndex(source.transform.GetSiblingIndex() + 1);
-            NativeUi.DisableLocalization(row);
-            Button button = row.GetComponent<Button>();
+            GameObject buttonObject = UnityEngine.Object.Instantiate(source.gameObject, source.transform.parent);
+            buttonObject.name = "Mod Settings Button";
+            buttonObject.transform.SetSiblingIndex(source.transform.GetSiblingIndex() + 1);
+            NativeUi.DisableLocalization(buttonObject);
+            Button button = buttonObject.GetComponent<Button>();
             if (button == null)
             {
-                UnityEngine.Object.Destroy(row);
+                UnityEngine.Object.Destroy(buttonObject);
                 throw new InvalidOperationException("Cloned settings button is missing Button.");
             }
 
@@ -140,7 +140,7 @@ namespace ModSettingsMenu.Runtime
             // settings.
             button.onClick = new Button.ButtonClickedEvent();
             button.onClick.AddListener(() => Open(inTitleMenu));
-            NativeUi.SetText(row, I18n.Text("menu.mod_settings"));
+            NativeUi.SetText(buttonObject, I18n.Text("menu.mod_settings"));
 
             // Links the clone into the vertical chain: source ↓ clone ↓ old next, and back up the
             // same way.
@@ -158,7 +158,7 @@ namespace ModSettingsMenu.Runtime
             }
 
             currentSource = source;
-            return row;
+            return buttonObject;
         }
 
         private static Button GetButton(object menu, FieldInfo field)

@@ -138,7 +138,7 @@ internal sealed class ModSettingsPanel
         var closeButton = CloneButton(nativeClose, nativeContent.parent, "Mod Settings Close Button");
 
         var row = FindRow(mouseSensitivity);
-        var valueBackground = FindTemplate(row, "TitleAndSlider/Slider mouse sensitivity/Background");
+        var sliderBackground = FindTemplate(row, "TitleAndSlider/Slider mouse sensitivity/Background");
         var label = FindTemplate(language.transform, "Label");
         var labelText = label.GetComponent<TMP_Text>();
         if (labelText == null)
@@ -148,7 +148,7 @@ internal sealed class ModSettingsPanel
         }
 
         var keybindCapture = new KeybindCapture();
-        var modInfoRow = new ModInfoRow(scroll.content, row.gameObject, valueBackground, nativeClose.gameObject, label, labelText);
+        var modInfoRow = new ModInfoRow(scroll.content, row.gameObject, sliderBackground, nativeClose.gameObject, label, labelText);
         var rows = new ConfigRows(scroll.content, row.gameObject, FindGroupHeading(row), cameraShake.gameObject, language.gameObject, keybindCapture, modInfoRow);
         var tabScrollObject = CreateTabScroll(nativeTab.transform.parent, scrollbar, out var tabScroll, out var tabContent);
         return new ModSettingsPanel(settings, panel, nativeTab.gameObject, tabScrollObject, tabScroll, tabContent,
@@ -434,14 +434,14 @@ internal sealed class ModSettingsPanel
         // one and shift right by one step each. For example, with 5 native tabs and a step of 150,
         // index 5 shifts 150 and index 6 shifts 300. This needs at least one native tab.
         var sourceTab = _nativeTabs[Mathf.Min(index, _nativeTabs.Count - 1)].GetComponent<RectTransform>();
-        var sourceRt = tabObject.GetComponent<RectTransform>();
+        var tabRect = tabObject.GetComponent<RectTransform>();
         if (sourceTab == null)
             return;
-        CopyRectTransform(sourceTab, sourceRt);
+        CopyRectTransform(sourceTab, tabRect);
         if (index >= _nativeTabs.Count)
         {
             var step = GetTabStep(sourceTab);
-            sourceRt.anchoredPosition += new Vector2(step * (index - _nativeTabs.Count + 1), 0f);
+            tabRect.anchoredPosition += new Vector2(step * (index - _nativeTabs.Count + 1), 0f);
         }
     }
 
