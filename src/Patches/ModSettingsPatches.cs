@@ -118,7 +118,7 @@ internal static class DragPos // 拖动位置
     private static MethodBase? TargetMethod() // 目标方法
     {
         var type = AccessTools.TypeByName("UnityEngine.UI.MultipleDisplayUtilities"); // 找到UI的目标类型
-        return AccessTools.Method(type, "GetRelativeMousePositionForDrag")!;
+        return AccessTools.Method(type, "GetRelativeMousePositionForDrag");
     }
 
     [HarmonyPostfix] // 被执行的方法

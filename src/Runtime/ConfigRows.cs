@@ -61,7 +61,7 @@ internal sealed class ConfigRows(Transform content,
             .ThenBy(entry => entry.Definition.Section, StringComparer.OrdinalIgnoreCase)
             .ThenBy(entry => ModSettingsOrder.GetEntryOrder(mod, entry))
             .ThenBy(entry => entry.Definition.Key, StringComparer.OrdinalIgnoreCase).ToArray();
-        var section = (string?)null;
+        string? section = null;
         var row = 0;
         foreach (var entry in entries)
         {
@@ -254,7 +254,7 @@ internal sealed class ConfigRows(Transform content,
     {
         var row = New(_slider, index);
         var slider = NativeUi.Require(row.transform, "Slider").GetComponent<Slider>();
-        var display = (TMP_Text?)row.transform.Find("VariableDisplay")?.GetComponent<TMP_Text>();
+        var display = row.transform.Find("VariableDisplay")?.GetComponent<TMP_Text>();
         if (slider == null) { UnityEngine.Object.Destroy(row); return; }
         // Clears the listeners copied from the template before binding. This way only BindSlider's
         // handler writes the entry, and the initial SetValueWithoutNotify saves nothing.
@@ -282,13 +282,13 @@ internal sealed class ConfigRows(Transform content,
         var button = row.transform
             .Find("LobbyButton_Underline")?.GetComponent<Button>();
         var label = button?.GetComponentInChildren<TMP_Text>(true);
-        var status = (TMP_Text?)row.transform.Find("statusLabel")?.GetComponent<TMP_Text>();
+        var status = row.transform.Find("statusLabel")?.GetComponent<TMP_Text>();
         if (button == null || label == null || status == null) { UnityEngine.Object.Destroy(row); return; }
         var name = SplitName(LocalizationApi.GetConfigDisplayName(entry));
         Bind(button, () => _capture.Begin(entry, button, status));
         NativeUi.SetText(label, name);
         NativeUi.SetText(status, KeybindCapture.Format(entry.BoxedValue, status));
-        AddSelectables((Action<int>?)null, button);
+        AddSelectables(null, button);
     }
 
     private void CreateReset(ModConfig mod, int index)
@@ -308,7 +308,7 @@ internal sealed class ConfigRows(Transform content,
             // row.
             NativeUi.Select(LastSelectable?.gameObject);
         });
-        AddSelectables((Action<int>?)null, button);
+        AddSelectables(null, button);
     }
 
     private void CreateInput(ConfigEntryBase entry, int index)
@@ -401,7 +401,7 @@ internal sealed class ConfigRows(Transform content,
         var viewport = scroll?.viewport;
         if (scroll == null || content == null || viewport == null) return;
         var selectable = _rowSelectables[selectableRow][0];
-        var row = (Transform?)selectable?.transform;
+        var row = selectable?.transform;
         while (row != null && row.parent != _content) row = row.parent;
         var rect = row?.GetComponent<RectTransform>();
         if (rect == null) return;

@@ -404,7 +404,7 @@ namespace ModSettingsMenu.Runtime
             RectTransform parentRect = parent.GetComponent<RectTransform>();
             // The parent is grown to at least 432 units tall (352 + 80) so the lowest button stays
             // inside its rect.
-            if (parentRect != null) parentRect.sizeDelta = new Vector2(parentRect.sizeDelta.x, Mathf.Max(parentRect.sizeDelta.y, Mathf.Abs(-352f) + 80f));
+            if (parentRect != null) parentRect.sizeDelta = new Vector2(parentRect.sizeDelta.x, Mathf.Max(parentRect.sizeDelta.y, 352f + 80f));
             for (int i = 0; i < buttons.Count; i++)
             {
                 buttons[i].anchoredPosition = new Vector2(buttons[i].anchoredPosition.x, -55.15f - spacing * i);

@@ -153,8 +153,7 @@ namespace ModSettingsMenu.Update
                         // Throws once the body passes the cap. The general catch below turns that
                         // into Failed with a logged warning.
                         string json = await ReadLimitedStringAsync(stream, cts.Token).ConfigureAwait(false);
-                        ModUpdateCheckResult result = ParseManifest(json, currentVersion);
-                        return result;
+                        return ParseManifest(json, currentVersion);
                     }
                 }
             }
@@ -189,15 +188,13 @@ namespace ModSettingsMenu.Update
             }
 
             bool available = IsRemoteVersionNewer(currentVersion, latestVersion);
-            var result = new ModUpdateCheckResult
+            return new ModUpdateCheckResult
             {
                 Status = available
                     ? ModUpdateCheckStatus.UpdateAvailable
                     : ModUpdateCheckStatus.UpToDate,
                 LatestVersion = latestVersion,
             };
-
-            return result;
         }
 
         private static string GetString(JObject root, string propertyName)
