@@ -19,7 +19,7 @@ internal static class SettingsWindowPatch
 
     [HarmonyPrefix]
     [HarmonyPatch("LateUpdate")]
-    private static bool Update(UIGameSettingsWindow __instance) => ModSettingsMenuController.Update(__instance);
+    private static bool LateUpdate(UIGameSettingsWindow __instance) => ModSettingsMenuController.Update(__instance);
 }
 
 /// <summary>

@@ -75,10 +75,10 @@ internal sealed class ModSettingsPanel
         // the label.
         GameObject sectionRow = UnityEngine.Object.Instantiate(array, general.transform); sectionRow.name = "SettingsRow_Section"; sectionRow.SetActive(false);
         NativeUi.DisableNativeScripts(sectionRow); NativeUi.ResetManagedButtons(sectionRow);
-        Transform? left1 = sectionRow.transform.Find("LeftButton");
-        Transform? right1 = sectionRow.transform.Find("RightButton");
+        Transform? leftButton = sectionRow.transform.Find("LeftButton");
+        Transform? rightButton = sectionRow.transform.Find("RightButton");
         Transform? value = sectionRow.transform.Find("Variable");
-        left1?.gameObject.SetActive(false); right1?.gameObject.SetActive(false); value?.gameObject.SetActive(false);
+        leftButton?.gameObject.SetActive(false); rightButton?.gameObject.SetActive(false); value?.gameObject.SetActive(false);
         // Il2Cpp needs the component types as an Il2Cpp type array when the object is created this
         // way.
         GameObject content = new("ModSettingsContent", new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Il2CppSystem.Type>(new Il2CppSystem.Type[] { Il2CppInterop.Runtime.Il2CppType.Of<RectTransform>() }));
@@ -100,9 +100,9 @@ internal sealed class ModSettingsPanel
         TMP_Text author = CreateAuthor(version), description = CreateDescription(right, title); description.gameObject.SetActive(false);
         GameObject nexus = CreateLinkButton(right, back, 190), thunderstore = CreateLinkButton(right, back, 100);
         List<Transform> categories = [];
-        for (int i = 0; i < left.childCount; i++) { Transform button2 = left.GetChild(i); if (button2.Find("LobbyButton")?.GetComponent<Button>() != null) categories.Add(button2); }
+        for (int i = 0; i < left.childCount; i++) { Transform child = left.GetChild(i); if (child.Find("LobbyButton")?.GetComponent<Button>() != null) categories.Add(child); }
         if (categories.Count == 0) { UnityEngine.Object.Destroy(panel); throw new InvalidOperationException("Native settings menu has no category button templates."); }
-        List<Button> buildCategories = [];
+        List<Button> categoryButtons = [];
         // Exactly CategoryCapacity buttons are always made. The native buttons are reused first,
         // then templates are cloned in a cycle for the remaining slots.
         for (int i = 0; i < CategoryCapacity; i++)
@@ -115,19 +115,19 @@ internal sealed class ModSettingsPanel
             if (categoryButton == null) { UnityEngine.Object.Destroy(panel); throw new InvalidOperationException($"Native category {i} is missing Button."); }
             // The empty handler clears the native click listeners until BuildCategories binds the
             // real actions.
-            Bind(categoryButton, () => { }); buildCategories.Add(categoryButton);
+            Bind(categoryButton, () => { }); categoryButtons.Add(categoryButton);
         }
         Transform spacer = NativeUi.Require(left, "Spacer");
         // The top-level child under Left is moved to just after Spacer, so the slots stay in index
         // order in the hierarchy.
-        for (int i = 0; i < buildCategories.Count; i++) { Transform nativeTransform = buildCategories[i].transform; while (nativeTransform.parent != left && nativeTransform.parent != null) nativeTransform = nativeTransform.parent; nativeTransform.SetSiblingIndex(spacer.GetSiblingIndex() + 1 + i); }
+        for (int i = 0; i < categoryButtons.Count; i++) { Transform nativeTransform = categoryButtons[i].transform; while (nativeTransform.parent != left && nativeTransform.parent != null) nativeTransform = nativeTransform.parent; nativeTransform.SetSiblingIndex(spacer.GetSiblingIndex() + 1 + i); }
         NativeUi.Require(left, "divider").gameObject.SetActive(true);
         KeybindCapture capture = new();
         ConfigRows rows = new(contentRect, sectionRow, binary, array, slider, button, keyboardRow, capture);
-        ModSettingsPanel age = new(panel, back, title, version, author, description, nexus, thunderstore, buildCategories, centre, general, rows, capture, pauseMenu ? "menu.mod_settings_pause" : "menu.mod_settings_main");
-        panel.AddComponent<ModSettingsInput>(); age.RefreshLocalizedText();
+        ModSettingsPanel modSettingsPanel = new(panel, back, title, version, author, description, nexus, thunderstore, categoryButtons, centre, general, rows, capture, pauseMenu ? "menu.mod_settings_pause" : "menu.mod_settings_main");
+        panel.AddComponent<ModSettingsInput>(); modSettingsPanel.RefreshLocalizedText();
         if (!MarkPageBuilt()) { UnityEngine.Object.Destroy(panel); throw new InvalidOperationException("Native mod settings page failed."); }
-        return age;
+        return modSettingsPanel;
     }
 
     internal static bool UseNative(SettingsMenu source) => source != null;
