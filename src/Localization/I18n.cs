@@ -1,4 +1,3 @@
-using BepInEx;
 using SunkenlandLocalizationAPI.Api;
 using System.IO;
 using System.Reflection;
