@@ -1,7 +1,7 @@
 namespace ModSettingsMenu.Update
 {
     /// <summary>
-    /// Result of one mod's update check. Only Available and UpToDate carry LatestVersion. The
+    /// Result of one mod's update check. Only UpdateAvailable and UpToDate carry LatestVersion. The
     /// factory methods leave every other property at its default.
     /// </summary>
     internal sealed class ModUpdateCheckResult
