@@ -3,7 +3,6 @@ using System.Linq;
 using HarmonyLib;
 using ModSettingsMenu.Api;
 using TMPro;
-using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
