@@ -141,8 +141,7 @@ internal static class NativeUi
 
     public static void SetNavigation(Selectable selectable, Selectable up, Selectable down, Selectable left, Selectable right)
     {
-        GameObject owner;
-        if (!TryGetGameObject(selectable, out owner)) return;
+        if (!TryGetGameObject(selectable, out _)) return;
         // Dead targets are replaced by null so navigation never points at a destroyed control.
         up = IsAlive(up) ? up : null;
         down = IsAlive(down) ? down : null;
@@ -169,8 +168,7 @@ internal static class NativeUi
 
     static bool IsAlive(Selectable selectable)
     {
-        GameObject owner;
-        return TryGetGameObject(selectable, out owner);
+        return TryGetGameObject(selectable, out _);
     }
 
     static GameObject GetGameObject(Selectable selectable)
