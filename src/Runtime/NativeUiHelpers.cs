@@ -141,7 +141,7 @@ internal static class NativeUi
 
     public static void SetNavigation(Selectable selectable, Selectable up, Selectable down, Selectable left, Selectable right)
     {
-        if (!TryGetGameObject(selectable, out _)) return;
+        if (!IsAlive(selectable)) return;
         // Dead targets are replaced by null so navigation never points at a destroyed control.
         up = IsAlive(up) ? up : null;
         down = IsAlive(down) ? down : null;
